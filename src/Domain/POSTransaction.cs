@@ -1,4 +1,4 @@
-using ALVOVIA.FreedomPay.Services.POSService;
+using static ALVOVIA.FreedomPay.Services.POSService;
 using System;
 using System.Collections.Generic;
 

@@ -410,7 +410,7 @@ namespace ALVOVIA.FreedomPay.Services
 
                 // Card-style request types get the full common service block. PayPal is tested
                 // first and takes its own branch whatever its request type.
-                if (input.PaymentType != HPCPaymentTypes.PayPal && (input.RequestType == HPCRequestTypes.Card || input.RequestType == HPCRequestTypes.PrivateLabelCardPayment || input.RequestType == HPCRequestTypes.GiftCardPayment || input.RequestType == HPCRequestTypes.RewardCardPayment || input.RequestType == HPCRequestTypes.TokenPayment || input.RequestType == HPCRequestTypes.GooglePayPayment || input.RequestType == HPCRequestTypes.ApplePayPayment || input.RequestType == HPCRequestTypes.PayByBankPayment))
+                if (input.PaymentType != HPCPaymentTypes.PayPal && (input.RequestType == HPCRequestTypes.CardPayment || input.RequestType == HPCRequestTypes.PrivateLabelCardPayment || input.RequestType == HPCRequestTypes.GiftCardPayment || input.RequestType == HPCRequestTypes.RewardCardPayment || input.RequestType == HPCRequestTypes.TokenPayment || input.RequestType == HPCRequestTypes.GooglePayPayment || input.RequestType == HPCRequestTypes.ApplePayPayment || input.RequestType == HPCRequestTypes.PayByBankPayment))
                 {
                     FillCommonInfo(input, paymentAttribute, rqstInput, canTokenize, isZAVA);
 
