@@ -13,6 +13,7 @@ namespace ALVOVIA.FreedomPay.Domain
         public string ESKey { get; set; }
         public string HPCUrl { get; set; }
         public string FreewayUrl { get; set; }
+        public string HPPUrl { get; set; }
         public string HPCVersion { get; set; }
     }
     internal class ConfigInfoBase

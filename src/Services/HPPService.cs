@@ -47,7 +47,11 @@ namespace ALVOVIA.FreedomPay.Services
                     _configInfo.TerminalId = _configInfo.HPC.TerminalId;
                 }
             }
-            _url = isTestEnvironment ? TEST_URL : LIVE_URL;
+            // A non-blank HPPUrl in config overrides the test and live choice.
+            if (string.IsNullOrWhiteSpace(_configInfo?.HPPUrl))
+                _url = isTestEnvironment ? TEST_URL : LIVE_URL;
+            else
+                _url = _configInfo.HPPUrl;
         }
 
         public async Task<FPApiResponse<HPPTransactionOutput>> CreateTransactionAsync(HPPTransactionInput input)
