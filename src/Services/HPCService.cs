@@ -137,7 +137,6 @@ namespace ALVOVIA.FreedomPay.Services
                 }
                 else if (input.PaymentType == HPCPaymentTypes.PayByBank)
                 {
-                    requestInput.Add("PaymentType", Enum.GetName(typeof(HPCPaymentTypes), input.PaymentType));
                     requestInput.Add("OrderId", input.TransactionID);
                     requestInput.Add("TransactionId", input.TransactionID);
                     requestInput.Add("CurrencyCode", input.Currency.AlphabeticCode);
