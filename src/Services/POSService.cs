@@ -392,9 +392,9 @@ namespace ALVOVIA.FreedomPay.Services
             return output;
         }
         /// <summary>
-        /// Top-up is an Auth carrying the earlier GatewayTransactionID. No TransactionType is set,
-        /// so the auth goes out with POSAuthInput's default type. AutoTimeoutCancel and Timeout are
-        /// not copied over, so a top-up never cancels itself on timeout.
+        /// Top-up is an Auth of type GatewayTransactionID, so it carries the earlier
+        /// GatewayTransactionID as RequestId. AutoTimeoutCancel and Timeout are not copied over, so
+        /// their defaults apply.
         /// </summary>
         public async Task<FPApiResponse<POSTransactionOutput>> PreauthorizationTopupAsync(POSPreauthTopupInput input)
         {
@@ -409,6 +409,7 @@ namespace ALVOVIA.FreedomPay.Services
                     MiddlewareVersion = input.MiddlewareVersion,
                     TransactionID = input.TransactionID,
                     InvoiceNo = input.InvoiceNo,                    
+                    TransactionType = TransactionTypes.GatewayTransactionID,
                     GatewayTransactionID = input.GatewayTransactionID,
                     SellingSystemVersion = input.SellingSystemVersion,
                     Items=input.Items,
