@@ -211,10 +211,12 @@ namespace ALVOVIA.FreedomPay.Tests
         [Fact]
         public async Task TimeoutReversal_ResendsTheEarlierRequestWithTheReversalService()
         {
-            var sale = await MotoSale("F-170", 75m);
+            var hotel = new FWHotelInfo { CheckinOn = new DateTime(2026, 12, 1, 14, 0, 0), CheckoutOn = new DateTime(2026, 12, 2, 11, 0, 0), RoomRate = 75m, FolioNo = "F7" };
+            var sale = await MotoSale("F-170", 75m, hotel: hotel);
             var request = _freeway.ConvertTo(sale.RawRequest);
             Assert.Equal("F-170", request.MerchantReferenceCode);
             Assert.Equal(75m, request.PurchaseTotals.GrandTotalAmount);
+            Assert.Equal(hotel.CheckinOn, request.HotelData.CheckinDate);
 
             var reversal = await _freeway.DoTimeoutReversalAsync(request);
             var voided = await _freeway.MakeVoidAsync(new FWVoidInput(StoreTypes.Freeway) { TransactionID = "F-170", GatewayTransactionID = sale.Data.GatewayTransactionID });
