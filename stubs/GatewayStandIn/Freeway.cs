@@ -86,7 +86,7 @@ namespace GatewayStandIn
                 if (Runs(service + "Service"))
                     replies.Add(new XElement(Fw + (service + "Reply"), new XElement(Fw + "authorizationCode", txn.ApprovalCode), new XElement(Fw + "amount", amount.ToString(CultureInfo.InvariantCulture))));
             }
-            if (Runs("tokenCreateService") && card.Number != null)
+            if (Runs("tokenCreateService"))
             {
                 replies.Add(new XElement(Fw + "tokenInformation",
                     new XElement(Fw + "token", IssueToken(card)),
