@@ -41,10 +41,9 @@ namespace ALVOVIA.FreedomPay.Domain
         public HPPOriginalPaymentRequest OriginalRequest { get; set; }
 
         /// <summary>
-        /// This attribute is System.Text.Json's but names a Newtonsoft converter type; which
-        /// serializer reads it decides whether the enum travels as a name or a number.
+        /// Newtonsoft, the serializer the library uses, writes the enum as its name.
         /// </summary>
-        [System.Text.Json.Serialization.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
+        [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
         public HPCPaymentTypes PaymentType { get; set; }
         public string ProcessorResponseCode { get; set; }
         public string StoreName { get; set; }

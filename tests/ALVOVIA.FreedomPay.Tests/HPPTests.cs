@@ -82,6 +82,8 @@ namespace ALVOVIA.FreedomPay.Tests
             Assert.Equal("Ada Lovelace", paid.Data.Card.CardholderName);
             Assert.Equal("Mastercard", paid.Data.Card.IssuerName);
             Assert.Equal(new DateTime(2029, 8, 31), paid.Data.Card.ExpiryDate);
+            Assert.Contains("\"PaymentType\":\"Card\"", Newtonsoft.Json.JsonConvert.SerializeObject(paid.Data.Result));
+            Assert.Contains("\"MaskedCardNumber\":\"555555XXXXXX4444\"", System.Text.Json.JsonSerializer.Serialize(paid.Data.Result));
         }
 
         [Fact]
