@@ -216,7 +216,7 @@ namespace ALVOVIA.FreedomPay.Domain
         public string ServiceOption { get; set; }
         [XmlElement("fleetPrompts")]
         public string FleetPrompts { get; set; }
-        [XmlArray("program")]
+        [XmlElement("program")]
         public FWNetworkCustomDataInfo customData { get; set; }
         [XmlElement("mac")]
         public string Mac { get; set; }
