@@ -29,8 +29,8 @@ namespace ALVOVIA.FreedomPay.Internal
                 // Zero or negative counts still make one attempt.
                 if (retryCount < 1) retryCount = 1;
                 string err = "";
-                // RetryCount is the total number of attempts, not extra retries. With the default
-                // of 3 and three failures, PostExAsync runs three times.
+                // RetryCount is the total number of attempts, not extra retries. The default of 1
+                // never resends a payment that the server may already have processed.
                 while (retryCount > 0)
                 {
                     output = await PostExAsync(input);
@@ -160,8 +160,8 @@ namespace ALVOVIA.FreedomPay.Internal
             internal const string XML_CONTENT_TYPE = "text/xml";
             public HttpInput()
             {
-                // Three attempts in total unless the caller changes it.
-                RetryCount = 3;
+                // One attempt unless the caller changes it.
+                RetryCount = 1;
             }
 
             /// <summary>

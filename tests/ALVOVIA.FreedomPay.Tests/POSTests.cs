@@ -284,15 +284,14 @@ namespace ALVOVIA.FreedomPay.Tests
         }
 
         [Fact]
-        public async Task FailingStatus_IsTriedThreeTimes()
+        public async Task FailingStatus_IsNotSentAgain()
         {
-            using var listener = new TestListener((500, "busy"));
+            using var listener = new TestListener((500, "busy"), (200, Response("A", "100")));
             var sale = await TerminalAt(listener).SaleAsync(new POSSaleInput { Amount = 1m });
 
             Assert.False(sale.IsSuccess);
             Assert.Equal(500, sale.StatusCode);
-            Assert.Equal(3, listener.Requests.Count);
-            Assert.Contains("RetryCount : 3", sale.ErrorMessage);
+            Assert.Single(listener.Requests);
             Assert.Contains("RetryCount : 1", sale.ErrorMessage);
         }
 
