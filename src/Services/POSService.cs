@@ -1478,12 +1478,12 @@ namespace ALVOVIA.FreedomPay.Services
         }
         /// <summary>
         /// Rebuilds the URL from the parsed end point, so a host name is replaced by its resolved
-        /// address. With no port given, the port is 0, not 80.
+        /// address, an IPv6 one in brackets. With no port given, the port is 80.
         /// </summary>
         private string GetUrl()
         {
             IPEndPoint endPoint = ParseEndPoint();
-            return "http://" + endPoint.Address.ToString() + ":" + endPoint.Port.ToString();
+            return "http://" + endPoint.ToString();
         }
         private IPEndPoint ParseEndPoint()
         {
@@ -1491,7 +1491,7 @@ namespace ALVOVIA.FreedomPay.Services
             string host = uri.Host;
             if (!IPAddress.TryParse(host, out IPAddress address))
                 address = Dns.GetHostEntry(host).AddressList[0];
-            int port = !uri.IsDefaultPort ? uri.Port : 0;
+            int port = uri.Port;
             return new IPEndPoint(address, port);
         }
         /// <summary>

@@ -295,6 +295,17 @@ namespace ALVOVIA.FreedomPay.Tests
             Assert.Contains("RetryCount : 1", sale.ErrorMessage);
         }
 
+        [Theory]
+        [InlineData("127.0.0.1", "http://127.0.0.1:80")]
+        [InlineData("[::1]:1011", "http://[::1]:1011")]
+        public async Task TerminalAddress_WithoutPortOrIPv6(string address, string url)
+        {
+            var sale = await new POSService(_gateway.Config(), 1, address).SaleAsync(new POSSaleInput { Amount = 1m });
+
+            Assert.Equal(url, sale.Url);
+            Assert.DoesNotContain("UriFormatException", sale.ErrorMessage);
+        }
+
         [Fact]
         public void ErrorCodes_GetReason()
         {
