@@ -354,7 +354,7 @@ namespace ALVOVIA.FreedomPay.Service
 
                 // Each in-flight request is registered under its merchant reference code with its
                 // own token source, so it can be found and cancelled while the post is running.
-                _cancellationList.Add(cancelInfo = new CancellationInfo() { Key = request.MerchantReferenceCode, Value = new CancellationTokenSource() });
+                lock (_cancellationList) _cancellationList.Add(cancelInfo = new CancellationInfo() { Key = request.MerchantReferenceCode, Value = new CancellationTokenSource() });
                 var result = await HttpHelper.PostAsync(new HttpHelper.HttpInput() { Url = _url, RequestData = output.RawRequest, ContentType = "text/xml" }, cancelInfo.Value.Token);
                 output.ErrorMessage = result.ErrorMessage;
                 output.RawResponse = result.RawResponse;
@@ -376,7 +376,7 @@ namespace ALVOVIA.FreedomPay.Service
                 // The entry is removed in finally so the shared static list does not keep entries
                 // for requests that failed or threw.
                 if (cancelInfo != null)
-                    _cancellationList.Remove(cancelInfo);
+                    lock (_cancellationList) _cancellationList.Remove(cancelInfo);
             }
 
             return output;
@@ -626,8 +626,10 @@ namespace ALVOVIA.FreedomPay.Service
             }
 
 
+            [XmlElement(ElementName = "expectedDuration")]
             public int ExpectedDuration { get; set; }
 
+            [XmlElement(ElementName = "noShow")]
             public string NoShow { get; set; }
 
             [XmlIgnore]
