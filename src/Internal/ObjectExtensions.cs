@@ -9,11 +9,11 @@ namespace ALVOVIA.FreedomPay.Internal
     {
         /// <summary>
         /// The copy is a JSON round trip. Members Json.NET skips stay at their defaults, and shared
-        /// references become separate objects.
+        /// references become separate objects. An object Json.NET cannot write throws.
         /// </summary>
         public static T DeepClone<T>(this T toClone)
         {
-            string json = toClone.ToJsonText();
+            string json = JsonConvert.SerializeObject(toClone);
             return json.ToJsonObject<T>();
         }
         /// <summary>

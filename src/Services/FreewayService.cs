@@ -35,9 +35,9 @@ namespace ALVOVIA.FreedomPay.Services
         static List<CancellationInfo> _cancellationList = new List<CancellationInfo>();
 
         /// <summary>
-        /// An empty or blank configJSON leaves _configInfo null, so the FreewayUrl check below
-        /// throws NullReferenceException. A non-blank FreewayUrl in config overrides the test and
-        /// live choice.
+        /// An empty or blank configJSON leaves _configInfo null, so each later call fails inside
+        /// its try and reports the exception in ErrorMessage. A non-blank FreewayUrl in config
+        /// overrides the test and live choice.
         /// </summary>
         public FreewayService(string configJSON, bool isTest)
         {
@@ -46,7 +46,7 @@ namespace ALVOVIA.FreedomPay.Services
                 _configInfo = configJSON.ToJsonObject<ConfigInfo>();
             }
 
-            if (string.IsNullOrWhiteSpace(_configInfo.FreewayUrl))
+            if (string.IsNullOrWhiteSpace(_configInfo?.FreewayUrl))
                 _url = isTest ? TEST_URL : LIVE_URL;
             else
                 _url = _configInfo.FreewayUrl;
@@ -160,7 +160,7 @@ namespace ALVOVIA.FreedomPay.Services
                             Description = "Accommodation",
                             ID = "101",
                             Qty = 1,
-                            TaxAmount = Math.Round(input.Amount * (decimal)0.20, 2, MidpointRounding.AwayFromZero),
+                            TaxAmount = input.TaxAmount > 0 ? input.TaxAmount : Math.Round(input.Amount * (decimal)0.20, 2, MidpointRounding.AwayFromZero),
                             Name = "Accommodation",
                             UnitPrice = input.Amount,
                             SaleCode = SaleCodes.Sale                           
@@ -426,7 +426,7 @@ namespace ALVOVIA.FreedomPay.Services
                             Description = "Accommodation",
                             ID = "101",
                             Qty = 1,
-                            TaxAmount = Math.Round(input.Amount * (decimal)0.20, 2, MidpointRounding.AwayFromZero),
+                            TaxAmount = input.TaxAmount > 0 ? input.TaxAmount : Math.Round(input.Amount * (decimal)0.20, 2, MidpointRounding.AwayFromZero),
                             Name = "Accommodation",
                             UnitPrice = input.Amount,
                             SaleCode = SaleCodes.Sale
@@ -527,7 +527,7 @@ namespace ALVOVIA.FreedomPay.Services
                             Amount = item.Amount,
                             Name = item.Description,
                             UnitPrice = item.Amount,
-                            SaleCode = SaleCodes.Sale
+                            SaleCode = SaleCodes.Return
                         });
                     }
                 }
@@ -539,10 +539,10 @@ namespace ALVOVIA.FreedomPay.Services
                         Description = "Accommodation",
                         ID = "101",
                         Qty = 1,
-                        TaxAmount = Math.Round(input.Amount * (decimal)0.20, 2, MidpointRounding.AwayFromZero),
+                        TaxAmount = input.TaxAmount > 0 ? input.TaxAmount : Math.Round(input.Amount * (decimal)0.20, 2, MidpointRounding.AwayFromZero),
                         Name = "Accommodation",
                         UnitPrice = input.Amount,
-                        SaleCode = SaleCodes.Sale
+                        SaleCode = SaleCodes.Return
                     });
                 }
 
