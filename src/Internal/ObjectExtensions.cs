@@ -77,17 +77,15 @@ namespace ALVOVIA.FreedomPay.Internal
         /// </summary>
         public static T ToJsonObject<T>(this string json)
         {
-            string error = "";
-            T notedob = default(T);
+            T result = default(T);
             try
             {
-                notedob = JsonConvert.DeserializeObject<T>(json);
+                result = JsonConvert.DeserializeObject<T>(json);
             }
-            catch (Exception exc)
+            catch (Exception)
             {
-                error = exc.ToString();
             }
-            return notedob;
+            return result;
 
         }
         /// <summary>
@@ -96,44 +94,44 @@ namespace ALVOVIA.FreedomPay.Internal
         public static T ToJsonObject<T>(this string json, out string errorMsg)
         {
             errorMsg = "";
-            T notedob = default(T);
+            T result = default(T);
             try
             {
-                notedob = JsonConvert.DeserializeObject<T>(json);
+                result = JsonConvert.DeserializeObject<T>(json);
             }
             catch (Exception exc)
             {
                 errorMsg = exc?.ToString();
             }
-            return notedob;
+            return result;
 
         }
         public static object ToJsonObject(this string json, Type type)
         {
-            object notedob = null;
+            object result = null;
             try
             {
-                notedob = JsonConvert.DeserializeObject(json, type);
+                result = JsonConvert.DeserializeObject(json, type);
             }
             catch (Exception)
             {
             }
-            return notedob;
+            return result;
 
         }
         public static object ToJsonObject(this string json, Type type, out string errorMsg)
         {
             errorMsg = "";
-            object notedob = null;
+            object result = null;
             try
             {
-                notedob = JsonConvert.DeserializeObject(json, type);
+                result = JsonConvert.DeserializeObject(json, type);
             }
             catch (Exception exc)
             {
                 errorMsg = exc?.ToString();
             }
-            return notedob;
+            return result;
 
         }
 
@@ -143,32 +141,32 @@ namespace ALVOVIA.FreedomPay.Internal
         /// </summary>
         public static string ToXmlString(this object data, out string errorMsg)
         {
-            string json = "";
+            string xml = "";
             errorMsg = "";
             try
             {
-                json = data.ToXmlString();
+                xml = data.ToXmlString();
             }
             catch (Exception exc)
             {
                 errorMsg = exc?.ToString();
             }
 
-            return json;
+            return xml;
         }
         public static T ToXmlObject<T>(this string xml, out string errorMsg)
         {
             errorMsg = "";
-            T notedob = default(T);
+            T result = default(T);
             try
             {
-                notedob = xml.ToXmlObject<T>();
+                result = xml.ToXmlObject<T>();
             }
             catch (Exception exc)
             {
                 errorMsg = exc.ToString();
             }
-            return notedob;
+            return result;
 
         }
 
@@ -203,8 +201,6 @@ namespace ALVOVIA.FreedomPay.Internal
             T result = default(T);
             using (var reader = new StringReader(xml))
             {
-                XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
-                ns.Add(string.Empty, string.Empty);
                 var ser = new XmlSerializer(typeof(T));
                 result = (T)ser.Deserialize(reader);
              
