@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Reflection;
-using System.Runtime.InteropServices.ComTypes;
 using System.Threading.Tasks;
 using System.Linq;
 
@@ -240,7 +239,7 @@ namespace ALVOVIA.FreedomPay.Services
                 {
                     Url = url,
                     RequestData = output.RawRequest,
-                    ContentType = "application/json",
+                    ContentType = HttpHelper.JSON_CONTENT_TYPE,
                 });
 
                 output.ErrorMessage = result.ErrorMessage ?? "";
@@ -560,7 +559,7 @@ namespace ALVOVIA.FreedomPay.Services
                 {
                     Url = url,
                     RequestData = output.RawRequest,
-                    ContentType = "application/json",
+                    ContentType = HttpHelper.JSON_CONTENT_TYPE,
                     Authenication = new HttpHelper.AuthenicationHeader(input.SessionKey, true),
                     Timeout = GetTimeout(input.Timeout),
                 });
@@ -647,7 +646,7 @@ namespace ALVOVIA.FreedomPay.Services
             {
                 Url = url,
                 RequestData = rawRequest,
-                ContentType = "application/json",
+                ContentType = HttpHelper.JSON_CONTENT_TYPE,
                 Authenication = new HttpHelper.AuthenicationHeader(sessionKey, true)
             });
             output.RawResponse = result.RawResponse;
@@ -673,7 +672,7 @@ namespace ALVOVIA.FreedomPay.Services
             {
                 Url = url,
                 RequestData = rawRequest,
-                ContentType = "application/json",
+                ContentType = HttpHelper.JSON_CONTENT_TYPE,
                 Authenication = new HttpHelper.AuthenicationHeader(sessionKey, true)
             });
             output.RawResponse = result.RawResponse;
@@ -746,17 +745,17 @@ namespace ALVOVIA.FreedomPay.Services
         }
 
 
-        private string GetSCAExemptionValue(SCAExemptions sCAExemption)
+        private string GetSCAExemptionValue(SCAExemptions scaExemption)
         {
             var value = "";
             // Only one exemption is sent even when several flags are set. The else-if order is the
             // priority, so LowValue combined with TrustedMerchant sends "L". No flag gives an
             // empty string, and FillCommonInfo then omits scaExemptions.
-            if (sCAExemption.HasFlag(SCAExemptions.LowValue)) value += "L";
-            else if (sCAExemption.HasFlag(SCAExemptions.TransactionRiskAnalysis)) value += "R";
-            else if (sCAExemption.HasFlag(SCAExemptions.TrustedMerchant)) value += "T";
-            else if (sCAExemption.HasFlag(SCAExemptions.SecureCorporatePayment)) value += "S";
-            else if (sCAExemption.HasFlag(SCAExemptions.DelegatedAuthentication)) value += "D";
+            if (scaExemption.HasFlag(SCAExemptions.LowValue)) value += "L";
+            else if (scaExemption.HasFlag(SCAExemptions.TransactionRiskAnalysis)) value += "R";
+            else if (scaExemption.HasFlag(SCAExemptions.TrustedMerchant)) value += "T";
+            else if (scaExemption.HasFlag(SCAExemptions.SecureCorporatePayment)) value += "S";
+            else if (scaExemption.HasFlag(SCAExemptions.DelegatedAuthentication)) value += "D";
 
             return value;
         }
@@ -775,14 +774,14 @@ namespace ALVOVIA.FreedomPay.Services
                 output.PostalCode = GetAttributeText(paymentAttibutes, "PostalCode");
                 output.DccDecision = GetAttribute<DccDecisionInfo>(paymentAttibutes, "DccDecision");
                 output.DccRateResponse = GetAttribute<DccRateResponseInfo>(paymentAttibutes, "DccRateResponse");
-                var threeDsonly = GetAttributeText(paymentAttibutes, "ThreeDSData");
-                if (!string.IsNullOrWhiteSpace(threeDsonly))
+                var threeDSData = GetAttributeText(paymentAttibutes, "ThreeDSData");
+                if (!string.IsNullOrWhiteSpace(threeDSData))
                 {
                     // A payload that contains "cmpilookup", in any case, is read as frictionless
                     // authentication data. Any other payload is read as step-up data.
-                    if (threeDsonly.Contains("cmpilookup", StringComparison.OrdinalIgnoreCase))
-                        output.ThreeDSData = threeDsonly.ToJsonObject<Frictionless3DSAuthenticateInfo>();
-                    else output.ThreeDSData = threeDsonly.ToJsonObject<StepUp3DSAuthenticateInfo>();
+                    if (threeDSData.Contains("cmpilookup", StringComparison.OrdinalIgnoreCase))
+                        output.ThreeDSData = threeDSData.ToJsonObject<Frictionless3DSAuthenticateInfo>();
+                    else output.ThreeDSData = threeDSData.ToJsonObject<StepUp3DSAuthenticateInfo>();
                 }
             }
             return output;
@@ -868,11 +867,11 @@ namespace ALVOVIA.FreedomPay.Services
             return requestType == HPCRequestTypes.Tokenization ? "0.00" : amount.ToString("F2");
         }
 
-        private HPCCompleteOutput GetTransactionData(string responseXml)
+        private HPCCompleteOutput GetTransactionData(string rawResponse)
         {
             HPCCompleteOutput output = null;
 
-            var result = GetResponseObject(responseXml);
+            var result = GetResponseObject(rawResponse);
             if (result != null && result.FreewayResponse != null)
             {
                 output = new HPCCompleteOutput();
