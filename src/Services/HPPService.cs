@@ -93,12 +93,12 @@ namespace ALVOVIA.FreedomPay.Services
                 requestInput.Add("Fields", scaFields);
                 output.RawRequest = requestInput.ToJsonText();
 
-                var url = $"{_url}/CreateTransaction";
+                var url = $"{_url}/{Methods.CREATE_TRANSACTION}";
                 var result = await HttpHelper.PostAsync(new HttpHelper.HttpInput()
                 {
                     Url = url,
                     RequestData = output.RawRequest,
-                    ContentType="application/json"
+                    ContentType = HttpHelper.JSON_CONTENT_TYPE
                 });
                 // Transport errors are copied first, so a later parse failure is appended to them
                 // rather than replacing them.
@@ -163,12 +163,12 @@ namespace ALVOVIA.FreedomPay.Services
                 requestInput.Add("Fields", scaFields);
                 output.RawRequest = requestInput.ToJsonText();
 
-                var url = $"{_url}/CreateVerificationTransaction";
+                var url = $"{_url}/{Methods.CREATE_VERIFICATION_TRANSACTION}";
                 var result = await HttpHelper.PostAsync(new HttpHelper.HttpInput()
                 {
                     Url = url,
                     RequestData = output.RawRequest,
-                    ContentType = "application/json"
+                    ContentType = HttpHelper.JSON_CONTENT_TYPE
                 });
                 output.ErrorMessage = result.ErrorMessage ?? "";
                 output.RawResponse = result.RawResponse;
@@ -204,12 +204,12 @@ namespace ALVOVIA.FreedomPay.Services
                 requestInput.Add("ID", transactionID);
                 output.RawRequest = requestInput.ToJsonText();
 
-                var url = $"{_url}/GetTransaction";
+                var url = $"{_url}/{Methods.GET_TRANSACTION}";
                 var result = await HttpHelper.PostAsync(new HttpHelper.HttpInput()
                 {
                     Url = url,
                     RequestData = output.RawRequest,
-                    ContentType = "application/json"
+                    ContentType = HttpHelper.JSON_CONTENT_TYPE
                 });
                 output.ErrorMessage = result.ErrorMessage ?? "";
                 output.RawResponse = result.RawResponse;
@@ -247,12 +247,12 @@ namespace ALVOVIA.FreedomPay.Services
                 requestInput.Add("ID", transactionID);
                 output.RawRequest = requestInput.ToJsonText();
 
-                var url = $"{_url}/CancelTransaction";
+                var url = $"{_url}/{Methods.CANCEL_TRANSACTION}";
                 var result = await HttpHelper.PostAsync(new HttpHelper.HttpInput()
                 {
                     Url = url,
                     RequestData = output.RawRequest,
-                    ContentType = "application/json"
+                    ContentType = HttpHelper.JSON_CONTENT_TYPE
                 });
                 output.ErrorMessage = result.ErrorMessage ?? "";
                 output.RawResponse = result.RawResponse;

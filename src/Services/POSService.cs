@@ -1349,7 +1349,7 @@ namespace ALVOVIA.FreedomPay.Services
                 {
                     Url = output.Url,
                     RequestData = output.RawRequest,
-                    ContentType = "text/xml",
+                    ContentType = HttpHelper.XML_CONTENT_TYPE,
                     Timeout = timeout
                 });
                 output.ErrorMessage = result.ErrorMessage;
