@@ -160,7 +160,7 @@ namespace ALVOVIA.FreedomPay.Services
                             Description = "Accommodation",
                             ID = "101",
                             Qty = 1,
-                            TaxAmount = input.TaxAmount > 0 ? input.TaxAmount : Math.Round(input.Amount * (decimal)0.20, 2, MidpointRounding.AwayFromZero),
+                            TaxAmount = input.TaxAmount > 0 ? input.TaxAmount : Math.Round(input.Amount * 0.2m, 2, MidpointRounding.AwayFromZero),
                             Name = "Accommodation",
                             UnitPrice = input.Amount,
                             SaleCode = SaleCodes.Sale                           
@@ -426,7 +426,7 @@ namespace ALVOVIA.FreedomPay.Services
                             Description = "Accommodation",
                             ID = "101",
                             Qty = 1,
-                            TaxAmount = input.TaxAmount > 0 ? input.TaxAmount : Math.Round(input.Amount * (decimal)0.20, 2, MidpointRounding.AwayFromZero),
+                            TaxAmount = input.TaxAmount > 0 ? input.TaxAmount : Math.Round(input.Amount * 0.2m, 2, MidpointRounding.AwayFromZero),
                             Name = "Accommodation",
                             UnitPrice = input.Amount,
                             SaleCode = SaleCodes.Sale
@@ -539,7 +539,7 @@ namespace ALVOVIA.FreedomPay.Services
                         Description = "Accommodation",
                         ID = "101",
                         Qty = 1,
-                        TaxAmount = input.TaxAmount > 0 ? input.TaxAmount : Math.Round(input.Amount * (decimal)0.20, 2, MidpointRounding.AwayFromZero),
+                        TaxAmount = input.TaxAmount > 0 ? input.TaxAmount : Math.Round(input.Amount * 0.2m, 2, MidpointRounding.AwayFromZero),
                         Name = "Accommodation",
                         UnitPrice = input.Amount,
                         SaleCode = SaleCodes.Return
@@ -823,7 +823,7 @@ namespace ALVOVIA.FreedomPay.Services
         {
             Assembly currentAssem = Assembly.GetExecutingAssembly();
             // This version value is read but not used here. The assembly simple name is returned.
-            string _version = FileVersionInfo.GetVersionInfo(currentAssem.Location).FileVersion;
+            string version = FileVersionInfo.GetVersionInfo(currentAssem.Location).FileVersion;
             var applicationAssem = currentAssem.GetName().Name;
 
             return applicationAssem;
@@ -832,9 +832,9 @@ namespace ALVOVIA.FreedomPay.Services
         private string GetClientApplicationVersion()
         {
             Assembly currentAssem = Assembly.GetExecutingAssembly();
-            string _version = FileVersionInfo.GetVersionInfo(currentAssem.Location).FileVersion;
+            string version = FileVersionInfo.GetVersionInfo(currentAssem.Location).FileVersion;
 
-            return _version;
+            return version;
         }
 
         /// <summary>
@@ -891,7 +891,7 @@ namespace ALVOVIA.FreedomPay.Services
                 {
                     Url = _url,
                     RequestData = apiResponse.RawRequest,
-                    ContentType = "text/xml"
+                    ContentType = HttpHelper.XML_CONTENT_TYPE
                 });
 
                 apiResponse.ErrorMessage = response.ErrorMessage;
@@ -912,9 +912,6 @@ namespace ALVOVIA.FreedomPay.Services
             catch (Exception e)
             {
                 apiResponse.ErrorMessage = e.ToString();
-            }
-            finally
-            {
             }
 
             return apiResponse;
